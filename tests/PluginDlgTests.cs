@@ -25,13 +25,18 @@ public class PluginDlgTests
     Registry.SetValue("HKEY_CURRENT_USER\\Software\\PluginEditor", "VioletPath", dir+"/install");
   }
   //-----------------
-  // Runs the dialog as "Open Dialog" starts it, with the movie's lines; returns what the player was handed.
-  string Run(string command, string param, string target, string lines, DialogResult expected, PluginDlg dlg=null)
+  // The dialog as "Open Dialog" starts it.
+  static PluginDlg Dlg(string command, string param, string target)
+  {
+    return new PluginDlg(new[]{"", command, param, target, "Tiêu đề"});
+  }
+  //-----------------
+  // Shows dlg with the movie's lines; returns what the player was handed.
+  static string Run(PluginDlg dlg, string lines, DialogResult expected)
   {
     Console.SetIn(new StringReader(lines+"Close\n"));
     var err=new StringWriter();
     Console.SetError(err);
-    dlg=dlg??new PluginDlg(new[]{"", command, param, target, "Tiêu đề"});
     Assert.Equal(expected, dlg.ShowDialog());
     return err.ToString().Replace("\r", "");
   }
@@ -62,8 +67,8 @@ public class PluginDlgTests
   [Fact]
   public void StartLoadsMovieTakesSizeAndCloseEndsWithoutOk()
   {
-    var dlg=new PluginDlg(new[]{"", "Text", "a=1", "out.txt", "Tiêu đề"});
-    string err=Run(null, null, null, "Size\t400,300\n", DialogResult.Cancel, dlg);
+    var dlg=Dlg("Text", "a=1", "out.txt");
+    string err=Run(dlg, "Size\t400,300\n", DialogResult.Cancel);
     string lecture=dir+"/install\\Lecture\\";
     Assert.Contains("FlashVars=a=1&command=Text&dataPath=out.txt&appPath="+lecture+"&applicationId=&allowLog=\n", err);
     Assert.Contains("Movie="+lecture+"PluginEditor.swf\n", err);
@@ -75,21 +80,21 @@ public class PluginDlgTests
   [Fact]
   public void OkSendsTextToTarget()
   {
-    Run("Text", "", dir+"/out.txt", "OK\tmột\n", DialogResult.OK);
+    Run(Dlg("Text", "", dir+"/out.txt"), "OK\tmột\n", DialogResult.OK);
     Assert.Equal("một", File.ReadAllText(dir+"/out.txt"));
-    var dlg=new PluginDlg(new[]{"", "Text", "", "internal", ""});
-    Run(null, null, null, "OK\thai\n", DialogResult.OK, dlg);
+    var dlg=Dlg("Text", "", "internal");
+    Run(dlg, "OK\thai\n", DialogResult.OK);
     Assert.Equal("hai", dlg.DialogTextResult);
     var output=new StringWriter();
     Console.SetOut(output);
-    Run("Text", "", "", "OK\tba\n", DialogResult.OK);
+    Run(Dlg("Text", "", ""), "OK\tba\n", DialogResult.OK);
     Assert.Equal("ba\n", output.ToString().Replace("\r", ""));
   }
   //-----------------
   XmlDocument Package(string param, string image, DialogResult expected)
   {
     File.WriteAllText(dir+"/sound.mp3", "sound");
-    Run("Plugin", param, dir+"/pack", "defPlayer=TextPlayer.swf\ndefUsingFile=IMAGE_INFO.src\nOK\t<DATA>"+
+    Run(Dlg("Plugin", param, dir+"/pack"), "defPlayer=TextPlayer.swf\ndefUsingFile=IMAGE_INFO.src\nOK\t<DATA>"+
       "<IMAGE_INFO src='"+image+"'><IMAGE_INFO src1='"+image+"'/></IMAGE_INFO>"+
       "<EXTRA><FILES file_1='"+dir+"/sound.mp3' other='x'/></EXTRA></DATA>\n", expected);
     var doc=new XmlDocument();
@@ -130,7 +135,7 @@ public class PluginDlgTests
   [Fact]
   public void OpenDialogAnswersWithNestedResult()
   {
-    string err=Run("Text", "", "", "Open Dialog\t|Text||internal|Con\nOK\tkết quả\n"+
+    string err=Run(Dlg("Text", "", ""), "Open Dialog\t|Text||internal|Con\nOK\tkết quả\n"+
       "Open Dialog\t|Text||internal|Con\nClose\n", DialogResult.Cancel);
     Assert.Contains("appListener.data=kết quả\nappListener.response=Open OK\n", err);
     Assert.Contains("appListener.data=\nappListener.response=Open Cancel\n", err);
@@ -139,7 +144,7 @@ public class PluginDlgTests
   [Fact]
   public void RequestHttpAnswersBodyOrFailure()
   {
-    string err=Run("Text", "", "", "Request Http\t"+Serve("", "a b&c")+"\nRequest Http\thttp://127.0.0.1:1/\n", DialogResult.Cancel);
+    string err=Run(Dlg("Text", "", ""), "Request Http\t"+Serve("", "a b&c")+"\nRequest Http\thttp://127.0.0.1:1/\n", DialogResult.Cancel);
     Assert.Contains("appListener.data=a%20b%26c\nappListener.response=Response OK\n", err);
     Assert.Contains("appListener.response=Response Failed\n", err);
   }
