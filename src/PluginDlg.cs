@@ -107,6 +107,8 @@ namespace PluginEditor
    {
      string defPlayerFile=GetRealFile(lecturePath+axFlash.GetVariable("defPlayer"));
      string fileName=Path.GetFileName(defPlayerFile);
+      try
+      {
       if(param!="Change")
       {
         Directory.CreateDirectory(packPath);
@@ -152,8 +154,6 @@ namespace PluginEditor
       docPlgNode.LoadXml(plgStr);
       XmlNode nd = doc.ImportNode(docPlgNode.DocumentElement, true);
       string nodeName;
-      try
-      {
         nodeName=nd.FirstChild.Name;
         string usingFile=axFlash.GetVariable("defUsingFile");
         if(usingFile!="")
@@ -263,7 +263,8 @@ namespace PluginEditor
      {
        System.Net.HttpWebRequest httpWebRequest =
            (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
-       System.Net.WebResponse response = httpWebRequest.GetResponse();
+       using(System.Net.WebResponse response = httpWebRequest.GetResponse())
+       {
        System.IO.Stream responseStream = response.GetResponseStream();
        System.IO.StreamReader streamReader = new System.IO.StreamReader(responseStream);
        string strRes = streamReader.ReadToEnd();
@@ -271,6 +272,7 @@ namespace PluginEditor
        responseStream.Close();
        response.Close();
        ResponseFlash("Response OK", Uri.EscapeDataString(strRes));
+       }
      }
      catch (Exception exp)
      {

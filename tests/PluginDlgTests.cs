@@ -122,6 +122,19 @@ public class PluginDlgTests
     File.Delete(dir+"/pack/Player.swf");
     Package("Change", dir+"/image.png", DialogResult.OK);
     Assert.False(File.Exists(dir+"/pack/Player.swf"));
+
+    // A missing player is shown as an error; the dialog stays open and makes no package.
+    string captions="";
+    var timer=new System.Windows.Forms.Timer{Interval=100, Enabled=true};
+    timer.Tick+=delegate
+    {
+      foreach(Form box in new System.Collections.ArrayList(Application.OpenForms))
+        if(!(box is PluginDlg)) { captions+=box.Text; box.Close(); }
+    };
+    Run(Dlg("Plugin", "", dir+"/none"), "defPlayer=Missing.swf\nOK\t<DATA><TEXT_INFO/><EXTRA/></DATA>\n", DialogResult.Cancel);
+    timer.Dispose();
+    Assert.Equal("Lỗi", captions);
+    Assert.False(File.Exists(dir+"/none/Scenario.xvl"));
   }
   //-----------------
   [Fact]
