@@ -125,14 +125,15 @@ public class PluginDlgTests
 
     // A missing player is shown as an error; the dialog stays open and makes no package.
     string captions="";
-    var timer=new System.Windows.Forms.Timer{Interval=100, Enabled=true};
-    timer.Tick+=delegate
+    using(var timer=new System.Windows.Forms.Timer{Interval=100, Enabled=true})
     {
-      foreach(Form box in new System.Collections.ArrayList(Application.OpenForms))
-        if(!(box is PluginDlg)) { captions+=box.Text; box.Close(); }
-    };
-    Run(Dlg("Plugin", "", dir+"/none"), "defPlayer=Missing.swf\nOK\t<DATA><TEXT_INFO/><EXTRA/></DATA>\n", DialogResult.Cancel);
-    timer.Dispose();
+      timer.Tick+=delegate
+      {
+        foreach(Form box in new System.Collections.ArrayList(Application.OpenForms))
+          if(!(box is PluginDlg)) { captions+=box.Text; box.Close(); }
+      };
+      Run(Dlg("Plugin", "", dir+"/none"), "defPlayer=Missing.swf\nOK\t<DATA><TEXT_INFO/><EXTRA/></DATA>\n", DialogResult.Cancel);
+    }
     Assert.Equal("Lỗi", captions);
     Assert.False(File.Exists(dir+"/none/Scenario.xvl"));
   }
