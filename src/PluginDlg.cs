@@ -182,7 +182,6 @@ namespace PluginEditor
    {
     if(srcFile.StartsWith("http://"))
     {
-      WebClient webClient=new WebClient();
       DownloadDlg dlg=new DownloadDlg(srcFile, destFile, "");
       if(dlg.ShowDialog()!=DialogResult.OK) throw(new Exception(""));
       return;
