@@ -153,8 +153,7 @@ namespace PluginEditor
       docPlgNode.XmlResolver=null;
       docPlgNode.LoadXml(plgStr);
       XmlNode nd = doc.ImportNode(docPlgNode.DocumentElement, true);
-      string nodeName;
-        nodeName=nd.FirstChild.Name;
+      string nodeName=nd.FirstChild.Name;
         string usingFile=axFlash.GetVariable("defUsingFile");
         if(usingFile!="")
         {
@@ -194,7 +193,7 @@ namespace PluginEditor
    {
       for(int i = 0; i < extraNode.FirstChild.Attributes.Count; i++)
       {
-        XmlAttribute attrNode=(XmlAttribute)extraNode.FirstChild.Attributes[i];
+        XmlAttribute attrNode=extraNode.FirstChild.Attributes[i];
         if(!attrNode.Name.StartsWith("file_")) continue;
         string srcFile=attrNode.Value, extraName=Path.GetFileName(srcFile);
         string destFile=packPath+"\\Common\\"+extraName;
