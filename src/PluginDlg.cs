@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.IO;
 using System.Xml;
 using System.Text;
-using System.Net;
 
 namespace PluginEditor
 {
